@@ -1,0 +1,8 @@
+namespace Harpocrates
+{
+    public enum Endian
+    {
+        BigEndian,
+        LittleEndian
+    }
+}
