@@ -75,7 +75,7 @@ namespace Harpocrates
 
             // We need to parse the header first
             byte[] headerBuffer = new byte[HEADER_LENGTH];
-            int headerLength = input.Read(headerBuffer, 0, headerBuffer.Length);
+            int headerLength = input.ReadAtLeast(headerBuffer, headerBuffer.Length, false);
             if (headerLength < headerBuffer.Length)
                 return false;
 
@@ -126,7 +126,8 @@ namespace Harpocrates
         protected bool ReadTLVs(Stream input)
         {
             for(int i = 0; i < fieldCount; i++)
-                ReadTLV(input);
+                if (!ReadTLV(input))
+                    return false;
             
             return true;
         }
@@ -135,13 +136,13 @@ namespace Harpocrates
         {
             // Read the TLV tag
             byte[] tagBytes = new byte[4];
-            int headerLength = input.Read(tagBytes, 0, tagBytes.Length);
+            int headerLength = input.ReadAtLeast(tagBytes, tagBytes.Length, false);
             if (headerLength < tagBytes.Length)
                 return false;
 
             // Read the TLV length
             byte[] lengthBytes = new byte[4];
-            headerLength = input.Read(lengthBytes, 0, lengthBytes.Length);
+            headerLength = input.ReadAtLeast(lengthBytes, lengthBytes.Length, false);
             if (headerLength < lengthBytes.Length)
                 return false;
             // Length values above int.MaxValue become negative here, and ReadTagData then returns
@@ -167,6 +168,11 @@ namespace Harpocrates
                 // so the stream stays at the start of the content.
                 contentLength = tagLength;
             }
+            else
+            {
+                // Skip the value of a field with an unknown tag.
+                ReadTagData(input, tagLength);
+            }
 
             return true;
         }
@@ -181,8 +187,8 @@ namespace Harpocrates
                 return null;
 
             byte[] tdata = new byte[tagLength];
-            int readLength = input.Read(tdata, 0, tagLength);
-            // A short read yields null, so the matching property becomes null.
+            int readLength = input.ReadAtLeast(tdata, tagLength, false);
+            // A stream that ends early yields null, so the matching property becomes null.
             if (readLength < tagLength)
                 return null;
 

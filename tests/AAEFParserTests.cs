@@ -12,7 +12,7 @@ namespace Harpocrates.Tests
         private static readonly byte[] Iv = { 6, 7, 8, 9 };
         private static readonly byte[] Content = { 0xde, 0xad, 0xbe, 0xef };
 
-        // Header, session key, public key, IV and (unless left out) the ecdt field followed by the content.
+        // Header, session key, a field with an unknown tag, public key, IV and (unless left out) the ecdt field followed by the content.
         private static byte[] Aaef(bool little, bool withEcdt = true)
         {
             byte[] UInt(int value)
@@ -29,10 +29,11 @@ namespace Harpocrates.Tests
             "AMOL"u8.CopyTo(header);
             header[4] = little ? (byte)0xff : (byte)0x00;
             header[5] = little ? (byte)0x00 : (byte)0xff;
-            UInt(withEcdt ? 4 : 3).CopyTo(header, 8);
+            UInt(withEcdt ? 5 : 4).CopyTo(header, 8);
 
             byte[] file = header
                 .Concat(new byte[] { 0x00, 0x00, 0x4b, 0x01 }).Concat(UInt(Key.Length)).Concat(Key)
+                .Concat("XTRA"u8.ToArray()).Concat(UInt(2)).Concat(new byte[] { 0xaa, 0xbb })
                 .Concat(new byte[] { 0x00, 0x50, 0x4b, 0x00 }).Concat(UInt(Public.Length)).Concat(Public)
                 .Concat(new byte[] { 0x00, 0x49, 0x00, 0x56 }).Concat(UInt(Iv.Length)).Concat(Iv)
                 .ToArray();
