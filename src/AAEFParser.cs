@@ -7,7 +7,7 @@ namespace Harpocrates
     public class AAEFParser
     {
         private Endian fileEndian = Endian.BigEndian;
-        private byte[] key1;
+        private byte[] sessionKey;
         private byte[] publicKey;
         private byte[] iv;
         private int fieldCount = 0;
@@ -19,7 +19,7 @@ namespace Harpocrates
         {
             get
             {
-                return key1;
+                return sessionKey;
             }
         }
         public byte[] PublicKey
@@ -152,7 +152,7 @@ namespace Harpocrates
             // Handle the TLV type
             if(tagBytes[0] == 0x00 && tagBytes[1] == 0x00 && tagBytes[2] == 0x4b && tagBytes[3] == 0x01)
             {
-                key1 = ReadTagData(input, tagLength);
+                sessionKey = ReadTagData(input, tagLength);
             }
             else if (tagBytes[0] == 0 && tagBytes[1] == 0x50 && tagBytes[2] == 0x4b && tagBytes[3] == 0)
             {
