@@ -53,8 +53,7 @@ namespace Harpocrates
 
         public AAEFParser(string inputFile)
         {
-            Stream inputFileStream = (Stream)File.Open(inputFile, FileMode.Open, FileAccess.Read);
-            Parse(inputFileStream);
+            Parse(File.Open(inputFile, FileMode.Open, FileAccess.Read));
         }
 
         public AAEFParser(Stream input)
