@@ -94,11 +94,7 @@ namespace Harpocrates
         protected bool CheckHeader(byte[] header)
         {
             // Check Tag
-            char A = (char)header[0];
-            char M = (char)header[1];
-            char O = (char)header[2];
-            char L = (char)header[3];
-            if (A != 'A' || M != 'M' || O != 'O' || L != 'L')
+            if (header[0] != 'A' || header[1] != 'M' || header[2] != 'O' || header[3] != 'L')
                 return false;
 
             // Check the byte order marker
