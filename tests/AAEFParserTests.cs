@@ -60,22 +60,14 @@ namespace Harpocrates.Tests
         }
 
         [Fact]
-        public void ParsesOpenStream()
-        {
-            AAEFParser parser = new AAEFParser(new MemoryStream(Aaef(false)));
-
-            Assert.Equal(Key, parser.SessionKey);
-            Assert.Equal(Public, parser.PublicKey);
-            Assert.Equal(Iv, parser.IV);
-            Assert.Equal(Content.Length, parser.ContentLength);
-        }
-
-        [Fact]
-        public void ContentStreamStandsAtContentAndCloseClosesIt()
+        public void ParsesOpenStreamLeavingItAtContentAndCloseClosesIt()
         {
             MemoryStream input = new MemoryStream(Aaef(true));
             AAEFParser parser = new AAEFParser(input);
 
+            Assert.Equal(Key, parser.SessionKey);
+            Assert.Equal(Public, parser.PublicKey);
+            Assert.Equal(Iv, parser.IV);
             byte[] content = new byte[parser.ContentLength];
             Assert.Equal(content.Length, parser.ContentStream.Read(content, 0, content.Length));
             Assert.Equal(Content, content);
